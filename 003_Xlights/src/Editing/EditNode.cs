@@ -1,3 +1,5 @@
+using Xlights.Interfaces;
+
 namespace Xlights.Editing
 {
     class EditNode
