@@ -12,6 +12,7 @@ namespace Xlights
 
         ObservableCollection<PlayListItem> _items = new ObservableCollection<PlayListItem>();
         ObservableCollection<Channel> _channels = new ObservableCollection<Channel>();
+        List<SimulatorItem> _simulatorItems = new List<SimulatorItem>();
         RelayCommand _browseProjectCommand;
         RelayCommand _playCommand;
         RelayCommand _pauseCommand;
@@ -103,7 +104,7 @@ namespace Xlights
 
             int time = (int)(NAudioEngine.Instance.ChannelPosition * 1000);
 
-            _simulator = new Simulator(null, _channels, time);
+            _simulator = new Simulator(_simulatorItems, _channels, time);
             _simulator.ChangeChannelVisibility += new EventHandler<ChangeChannelVisibilityArgs>(_simulator_ChangeChannelVisibility);
             NAudioEngine.Instance.Play();
             _simulator.Start();
@@ -179,8 +180,8 @@ namespace Xlights
                     {
                         _controllerFactory = Activator.CreateInstance(listType) as IControllerFactory;
                         _connectionMetadata = _controllerFactory.CreateControllerMetadata();
-                        InitializeController();
                         ViewModel.PopulateObjectFromDictionary(file.ConnectionProperties, _connectionMetadata);
+                        InitializeController();
                     }
                 }
 
@@ -196,10 +197,12 @@ namespace Xlights
                     }
                 }
 
+                _simulatorItems.Clear();
                 foreach (var fileItem in file.SimulatorItems)
                 {
                     var item = new SimulatorItem(fileItem.Name);
                     item.Graphics = fileItem.Graphics.CreateGraphics();
+                    _simulatorItems.Add(item);
                     if (!string.IsNullOrEmpty(fileItem.ChannelName))
                     {
                         foreach (var channelItem in _channels)
@@ -210,12 +213,9 @@ namespace Xlights
                                 item.Channel = channel;
                                 foreach (ChannelItem cItem in channel.Items)
                                 {
-                                    if (cItem.Metadata != null) break;
-                                    if (item.Graphics.MetadataType != null)
-                                    {
+                                    if (cItem.Metadata == null && item.Graphics.MetadataType != null)
                                         cItem.Metadata = Activator.CreateInstance(item.Graphics.MetadataType) as IControllerLightMetadata;
-                                        ViewModel.PopulateObjectFromDictionary(cItem.ChannelItemProperties, cItem.Metadata);
-                                    }
+                                    ViewModel.PopulateObjectFromDictionary(cItem.ChannelItemProperties, cItem.Metadata);
                                 }
                                 break;
                             }
