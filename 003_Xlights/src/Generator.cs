@@ -24,7 +24,7 @@ namespace Xlights
 
         #region Events
 
-        private event EventHandler<SwitchChannelEventArgs> SwitchChannel;
+        public event EventHandler<SwitchChannelEventArgs> SwitchChannel;
 
         #endregion
 
