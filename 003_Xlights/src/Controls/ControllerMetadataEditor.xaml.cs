@@ -117,10 +117,9 @@ namespace Xlights.Controls
                     // selected and CanSave stays false.
                     if (c.ControllerFactory.GetType() == factory.GetType())
                     {
-                        // Going through the setter replaces the item set above with fresh metadata
-                        // from the matched factory, so a passed-in connection is not what the grid
-                        // finally shows.
-                        SelectedController = c;
+                        // The field, not the setter, which would replace the connection set above
+                        // with fresh metadata, so the grid shows the connection being edited.
+                        _selectedController = c;
                         break;
                     }
                 }
@@ -237,6 +236,12 @@ namespace Xlights.Controls
         {
             // Fires when the grid's selected property changes, which is taken as a sign the user
             // is editing and enables OK.
+            CanSave = true;
+        }
+
+        private void ChannelName_SourceUpdated(object sender, System.Windows.Data.DataTransferEventArgs e)
+        {
+            // A renamed channel is an edit too.
             CanSave = true;
         }
 
