@@ -121,11 +121,12 @@ namespace Xlights
 
         public string Title
         {
-            get
-            {
-                string name = _fileName == null ? Resources.Menu_File_New : Path.GetFileName(_fileName);
-                return string.Format(Resources.Application_NameVersion, name + (_isDirty ? " *" : ""));
-            }
+            get { return string.Format(Resources.Application_NameVersion, ShowName + (_isDirty ? " *" : "")); }
+        }
+
+        string ShowName
+        {
+            get { return _fileName == null ? Resources.Menu_File_New : Path.GetFileName(_fileName); }
         }
 
         public bool IsDirty
@@ -1056,9 +1057,9 @@ namespace Xlights
         {
             _notifications.Clear();
             if (_soundFilePath == null)
-                _notifications.Add(new Notification(Resources.Notification_SoundFile_Category, string.Format(Resources.Notification_SoundFile_Description, Title, string.Empty), Notification.NotificationActions.LoadSoundFile));
+                _notifications.Add(new Notification(Resources.Notification_SoundFile_Category, string.Format(Resources.Notification_SoundFile_Description, ShowName, string.Empty), Notification.NotificationActions.LoadSoundFile));
             if (_channels.Count == 0)
-                _notifications.Add(new Notification(Resources.Notification_Channel_Category, string.Format(Resources.Notification_MissingChannel_Description, Resources.Main_NewChannel, Title), Notification.NotificationActions.CreateChannel));
+                _notifications.Add(new Notification(Resources.Notification_Channel_Category, string.Format(Resources.Notification_MissingChannel_Description, Resources.Main_NewChannel, ShowName), Notification.NotificationActions.CreateChannel));
             if (_controller == null)
                 _notifications.Add(new Notification(Resources.Notification_Controller_Category, string.Format(Resources.Notification_Controller_Description, ControllerName, Resources.Menu_File_Connection), Notification.NotificationActions.SelectController));
             foreach (Channel channel in _channels)

@@ -184,9 +184,10 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
                 {
                     item.Value = converter.ConvertFromString(text.Text);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     // Text that does not convert (or a value the property refuses) reverts below.
+                    System.Diagnostics.Trace.WriteLine(descriptor.Name + ": " + ex.Message);
                 }
                 text.Text = converter.ConvertToString(item.Value);
             };
