@@ -2,6 +2,7 @@ using Midi;
 using MidiController;
 using SerialPortController;
 using System.ComponentModel;
+using System.Linq;
 using Xunit;
 
 namespace Xlights.Tests
@@ -19,6 +20,27 @@ namespace Xlights.Tests
             Assert.False(factory.IsValidConnection(new MidiControllerConnectionMetadata()));
             Assert.False(factory.IsValidConnection(null));
             Assert.False(factory.IsValidConnection(new SerialPortControllerConnectionMetadata()));
+        }
+
+        [Fact]
+        public void SerialConnectionIsValidOnlyForAPresentPort()
+        {
+            var factory = new SerialPortControllerFactory();
+
+            Assert.False(factory.IsValidConnection(new SerialPortControllerConnectionMetadata { Port = "COM99" }));
+            Assert.False(factory.IsValidConnection(new MidiControllerConnectionMetadata()));
+        }
+
+        [Fact]
+        public void MidiLightsAreNotesOfAVelocityUpTo127()
+        {
+            var factory = new MidiControllerFactory();
+            var light = (MidiControllerLightMetadata)factory.CreateControllerLightMetadata(factory.GetControllerLightMetadataTypes().Single());
+
+            light.Velocity = 127;
+            light.Velocity = 128;
+            Assert.Equal(127, light.Velocity);
+            Assert.Null(factory.CreateControllerLightMetadata(typeof(MidiControllerChannelMetadata)));
         }
 
         [Fact]
