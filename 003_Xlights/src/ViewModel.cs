@@ -500,34 +500,49 @@ namespace Xlights
             }
             catch (Exception e)
             {
-                Xceed.Wpf.Toolkit.MessageBox.Show(Application.Current.MainWindow, string.Format(Resources.Main_Error_OpenFile_Message, e.Message), Resources.Main_Error_OpenFile_Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                ShowError(Resources.Main_Error_OpenFile_Message, Resources.Main_Error_OpenFile_Title, e);
                 return;
             }
 
             NewShow();
             _loading = true;
-            _fileName = path;
-            if (factory != null)
-                SetController(factory, connection);
-            foreach (Channel channel in file.Channels)
-                _channels.Add(channel);
-            foreach (SimulationFileSimItem fileItem in file.SimulatorItems)
+            try
             {
-                var item = new SimulatorItem(fileItem.Name);
-                item.Graphics = fileItem.Graphics.CreateGraphics();
-                item.Channel = _channels.FirstOrDefault(c => string.Compare(c.Name, fileItem.ChannelName) == 0);
-                _simulatorItems.Add(item);
+                _fileName = path;
+                if (factory != null)
+                    SetController(factory, connection);
+                foreach (Channel channel in file.Channels)
+                    _channels.Add(channel);
+                foreach (SimulationFileSimItem fileItem in file.SimulatorItems)
+                {
+                    var item = new SimulatorItem(fileItem.Name);
+                    item.Graphics = fileItem.Graphics.CreateGraphics();
+                    item.Channel = _channels.FirstOrDefault(c => string.Compare(c.Name, fileItem.ChannelName) == 0);
+                    _simulatorItems.Add(item);
+                }
+                _backgroundImage = file.BackgroundImage;
+                if (file.SoundData != null)
+                {
+                    string soundPath = Path.Combine(Path.GetTempPath(), file.SoundFileName);
+                    File.WriteAllBytes(soundPath, file.SoundData);
+                    OpenSound(soundPath);
+                }
+                AddRecentFile(path);
             }
-            _backgroundImage = file.BackgroundImage;
-            if (file.SoundData != null)
+            catch (Exception e)
             {
-                string soundPath = Path.Combine(Path.GetTempPath(), file.SoundFileName);
-                File.WriteAllBytes(soundPath, file.SoundData);
-                OpenSound(soundPath);
+                ShowError(Resources.Main_Error_OpenFile_Message, Resources.Main_Error_OpenFile_Title, e);
             }
-            _loading = false;
-            AddRecentFile(path);
+            finally
+            {
+                _loading = false;
+            }
             Loaded();
+        }
+
+        static void ShowError(string message, string title, Exception e)
+        {
+            Xceed.Wpf.Toolkit.MessageBox.Show(Application.Current.MainWindow, string.Format(message, e.Message), title, MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         /// <summary>
@@ -558,7 +573,7 @@ namespace Xlights
             }
             catch (Exception e)
             {
-                Xceed.Wpf.Toolkit.MessageBox.Show(Application.Current.MainWindow, string.Format(Resources.Main_Error_SaveFile_Message, e.Message), Resources.Main_Error_SaveFile_Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                ShowError(Resources.Main_Error_SaveFile_Message, Resources.Main_Error_SaveFile_Title, e);
                 return false;
             }
 
@@ -600,7 +615,15 @@ namespace Xlights
             var dialog = new Microsoft.Win32.OpenFileDialog { CheckFileExists = true, Filter = Resources.Filter_Audio };
             if (dialog.ShowDialog() != true) return;
             Stop();
-            OpenSound(dialog.FileName);
+            try
+            {
+                OpenSound(dialog.FileName);
+            }
+            catch (Exception e)
+            {
+                _soundFilePath = null;
+                ShowError(Resources.Main_Error_OpenFile_Message, Resources.Main_Error_OpenFile_Title, e);
+            }
             Changed();
         }
 
