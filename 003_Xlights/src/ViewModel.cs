@@ -695,22 +695,32 @@ namespace Xlights
         /// </summary>
         void SwitchChannel(Channel channel, bool powerOn, TimeSpan duration, IControllerLightMetadata lightMetadata)
         {
-            if (_controller != null && _controller.IsAvailable && channel.ChannelMetadata != null)
-                _controller.SetChannel(channel.ChannelMetadata, powerOn, duration, lightMetadata);
-            _dispatcher.BeginInvoke(new Action(() =>
-            {
-                foreach (SimulatorItem item in _simulatorItems.Where(s => s.Channel == channel))
-                    ShowLight(item.Graphics, powerOn);
-            }));
+            SetControllerChannel(channel.ChannelMetadata, powerOn, duration, lightMetadata);
+            ShowLights(_simulatorItems.Where(s => s.Channel == channel).Select(s => s.Graphics), powerOn);
         }
 
-        static void ShowLight(GraphicsBase graphics, bool powerOn)
+        void SetControllerChannel(IControllerChannelMetadata channelMetadata, bool powerOn, TimeSpan duration, IControllerLightMetadata lightMetadata)
         {
-            graphics.LightColor = powerOn ? graphics.ObjectColor : (Color?)null;
-            var line = graphics as GraphicsMultiPointLine;
-            if (line != null && !powerOn)
-                for (int index = 0; index < line.GetPoints().Length; index++)
-                    line.SetPointColor(index, null);
+            if (_controller != null && _controller.IsAvailable && channelMetadata != null)
+                _controller.SetChannel(channelMetadata, powerOn, duration, lightMetadata);
+        }
+
+        /// <summary>
+        /// Lights or darkens graphics on the window's thread, where the query is also read.
+        /// </summary>
+        void ShowLights(IEnumerable<GraphicsBase> graphics, bool powerOn)
+        {
+            _dispatcher.BeginInvoke(new Action(() =>
+            {
+                foreach (GraphicsBase light in graphics)
+                {
+                    light.LightColor = powerOn ? light.ObjectColor : (Color?)null;
+                    var line = light as GraphicsMultiPointLine;
+                    if (line != null && !powerOn)
+                        for (int index = 0; index < line.GetPoints().Length; index++)
+                            line.SetPointColor(index, null);
+                }
+            }));
         }
 
         /// <summary>Switches every light off, on the controller and in the drawing.</summary>
@@ -718,11 +728,7 @@ namespace Xlights
         {
             if (_controller != null && _controller.IsAvailable)
                 _controller.Clear();
-            _dispatcher.BeginInvoke(new Action(() =>
-            {
-                foreach (SimulatorItem item in _simulatorItems)
-                    ShowLight(item.Graphics, false);
-            }));
+            ShowLights(_simulatorItems.Select(s => s.Graphics), false);
         }
 
         #endregion
@@ -769,15 +775,10 @@ namespace Xlights
 
         void Simulator_ChangeChannelVisibility(object sender, ChangeChannelVisibilityArgs e)
         {
-            if (_controller != null && _controller.IsAvailable && e.ChannelMetadata != null)
-                _controller.SetChannel(e.ChannelMetadata, e.PowerOn, e.Duration, e.LightMetadata);
+            SetControllerChannel(e.ChannelMetadata, e.PowerOn, e.Duration, e.LightMetadata);
             // Light simulators colour their graphics themselves while they run.
-            if (e.CustomSimulatorController) return;
-            _dispatcher.BeginInvoke(new Action(() =>
-            {
-                foreach (GraphicsBase graphics in e.Graphics)
-                    ShowLight(graphics, e.PowerOn);
-            }));
+            if (!e.CustomSimulatorController)
+                ShowLights(e.Graphics, e.PowerOn);
         }
 
         void Simulator_ChangeSimulatorChannelVisibility(object sender, LightSimulatorColorChangeEventArgs e)
