@@ -904,12 +904,12 @@ namespace Xlights
         }
 
         /// <summary>
-        /// The pointer's time (a width below zero) or the selection's span, in milliseconds.
+        /// The pointer's time (a zero width) or the selection's span, in milliseconds.
         /// </summary>
         public void ShowPosition(Rect bounds)
         {
             StatusStart = string.Format("{0}: {1:hh\\:mm\\:ss\\.fff}", Resources.Status_Start, TimeSpan.FromMilliseconds(bounds.Left));
-            if (bounds.Width < 0)
+            if (bounds.Width == 0)
                 return;
             StatusEnd = string.Format("{0}: {1:hh\\:mm\\:ss\\.fff}", Resources.Status_End, TimeSpan.FromMilliseconds(bounds.Right));
             NAudioEngine.Instance.SelectionBegin = TimeSpan.FromMilliseconds(bounds.Left);

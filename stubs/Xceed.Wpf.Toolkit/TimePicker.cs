@@ -1,6 +1,7 @@
 // Stand-in for the Extended WPF Toolkit's TimePicker, written for this project.
-// A TextBox showing the time of day of Value as "HH:mm:ss.fff"; Enter or leaving the box
-// parses the text, keeps Value's date part and sets Value. Text that does not parse reverts.
+// A TextBox showing the time of day of Value as "HH:mm:ss.fff"; typed text sets Value, keeping
+// its date part, as soon as it parses. Enter or leaving the box shows Value again, so text that
+// does not parse reverts.
 // ValueChanged tells of the user's edits only, not of values a binding brings in.
 using System;
 using System.Globalization;
@@ -22,11 +23,13 @@ namespace Xceed.Wpf.Toolkit
             "ValueChanged", RoutingStrategy.Bubble, typeof(RoutedPropertyChangedEventHandler<object>), typeof(TimePicker));
 
         private readonly TextBox _text = new TextBox();
+        private bool _syncing;
 
         public TimePicker()
         {
-            _text.LostFocus += (s, e) => Commit();
-            _text.PreviewKeyDown += (s, e) => { if (e.Key == Key.Enter) Commit(); };
+            _text.TextChanged += (s, e) => { if (!_syncing) Commit(false); };
+            _text.LostFocus += (s, e) => Commit(true);
+            _text.PreviewKeyDown += (s, e) => { if (e.Key == Key.Enter) Commit(true); };
             Content = _text;
         }
 
@@ -44,15 +47,18 @@ namespace Xceed.Wpf.Toolkit
 
         private static void OnValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            ((TimePicker)d).ShowValue();
+            if (!((TimePicker)d)._syncing)
+                ((TimePicker)d).ShowValue();
         }
 
         private void ShowValue()
         {
+            _syncing = true;
             _text.Text = Value.HasValue ? Value.Value.ToString(Format, CultureInfo.InvariantCulture) : string.Empty;
+            _syncing = false;
         }
 
-        private void Commit()
+        private void Commit(bool show)
         {
             TimeSpan time;
             DateTime parsed;
@@ -64,8 +70,13 @@ namespace Xceed.Wpf.Toolkit
             }
             DateTime? old = Value;
             if (ok && time >= TimeSpan.Zero && time < TimeSpan.FromDays(1))
+            {
+                _syncing = true;
                 Value = (Value.HasValue ? Value.Value.Date : DateTime.MinValue) + time;
-            ShowValue();
+                _syncing = false;
+            }
+            if (show)
+                ShowValue();
             if (Value != old)
                 RaiseEvent(new RoutedPropertyChangedEventArgs<object>(old, Value, ValueChangedEvent));
         }

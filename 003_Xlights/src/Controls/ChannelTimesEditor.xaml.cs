@@ -68,6 +68,7 @@ namespace Xlights.Controls
             _removedItems.Add((lvwTimes.SelectedItem as ChannelTimes).ItemIndex);
 
             _times.Remove(lvwTimes.SelectedItem as ChannelTimes);
+            CanSave = true;
         }
 
         public System.Windows.Input.ICommand OkCommand { get { return _okCommand; } }

@@ -4,7 +4,7 @@ using System.Windows;
 namespace Xlights.Controls
 {
     /// <summary>
-    /// Carries a rectangle; the left/top overload passes -1 as width and height.
+    /// Carries a rectangle; the left/top overload passes a point as a zero-size rectangle.
     /// </summary>
     class PositionEventArgs : EventArgs
     {
@@ -15,7 +15,7 @@ namespace Xlights.Controls
         }
 
         public PositionEventArgs(double left, double top)
-            : this(new Rect(left, top, -1, -1))
+            : this(new Rect(left, top, 0, 0))
         {
         }
     }

@@ -194,10 +194,10 @@ namespace Xlights.Controls
                             while (root.Parent != null)
                             {
                                 QTreeNode parent = root.Parent;
-                                if ((parent.NorthEast != null) && (parent.NorthEast.Count == 0)
-                                    && (parent.NorthWest.Count == 0)
-                                    && (parent.SouthEast.Count == 0)
-                                    && (parent.SouthWest.Count == 0))
+                                if ((parent.NorthEast != null) && (parent.NorthEast.Count == 0) && (parent.NorthEast.NorthEast == null)
+                                    && (parent.NorthWest.Count == 0) && (parent.NorthWest.NorthEast == null)
+                                    && (parent.SouthEast.Count == 0) && (parent.SouthEast.NorthEast == null)
+                                    && (parent.SouthWest.Count == 0) && (parent.SouthWest.NorthEast == null))
                                 {
                                     parent.NorthEast = null;
                                     parent.NorthWest = null;

@@ -87,9 +87,8 @@ namespace Xlights.Controls
             if (Bounds.Width <= MIN_DIAMETER)
                 return;
 
-            // The halves are rounded through float, and each east and south child starts one unit
-            // past the half. For example, width 100 gives west 0..50 and east starting at 51 with
-            // width 50.
+            // The halves are rounded through float, and each east and south child starts at the
+            // half. For example, width 100 gives west 0..50 and east starting at 50 with width 50.
             double newWidth = (float)(Bounds.Width / 2);
             double newHeight = (float)(Bounds.Height / 2);
             double extraWidth = (newWidth * 2 == Bounds.Width) ? 0 : 1;
@@ -98,13 +97,13 @@ namespace Xlights.Controls
             NorthWest = new QTreeNode(this,
                 new Rect(Bounds.X, Bounds.Y, newWidth, newHeight));
             NorthEast = new QTreeNode(this,
-                new Rect(Bounds.X + newWidth + 1, Bounds.Y,
+                new Rect(Bounds.X + newWidth, Bounds.Y,
                 newWidth + extraWidth, newHeight));
             SouthWest = new QTreeNode(this, new Rect(Bounds.X,
-                Bounds.Y + newHeight + 1, newWidth, newHeight + extraHeight));
+                Bounds.Y + newHeight, newWidth, newHeight + extraHeight));
             SouthEast = new QTreeNode(this,
-                new Rect(Bounds.X + newWidth + 1,
-                Bounds.Y + newHeight + 1,
+                new Rect(Bounds.X + newWidth,
+                Bounds.Y + newHeight,
                 newWidth + extraWidth,
                 newHeight + extraHeight));
 

@@ -175,6 +175,8 @@ namespace Xlights.Controls
             get { return _startTime; }
             set
             {
+                // A typed time parses as today's date plus that time: only the time of day counts.
+                value = new DateTime(value.TimeOfDay.Ticks);
                 if (_startTime == value)
                     return;
 
@@ -189,6 +191,7 @@ namespace Xlights.Controls
             get { return _endTime; }
             set
             {
+                value = new DateTime(value.TimeOfDay.Ticks);
                 if (_endTime == value)
                     return;
 
