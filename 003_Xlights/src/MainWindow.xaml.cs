@@ -6,6 +6,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Xlights.Editing;
@@ -69,6 +70,12 @@ namespace Xlights
         void Window_Closed(object sender, EventArgs e)
         {
             _viewModel.Dispose();
+        }
+
+        /// <summary>Rows mark their mouse-down handled, so input bindings on the list never see it.</summary>
+        void Notifications_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            _viewModel.NotificationCommand.Execute(lvwNotifications.SelectedItem);
         }
 
         #endregion

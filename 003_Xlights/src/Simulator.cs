@@ -171,6 +171,8 @@ namespace Xlights
 
             _countDownEvent.Wait();
             _timer.Stop();
+            // Light simulators may outlive the last item and still wait on the event: stop them first.
+            Cancel();
             _exitEvent.Close();
             _exitEvent = null;
         }

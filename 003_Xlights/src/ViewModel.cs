@@ -739,10 +739,11 @@ namespace Xlights
         {
             if (!NAudioEngine.Instance.CanPlay) return;
             RandomizerOn = false;
+            // The engine starts a finished song from 0, so the lights start where the sound does.
+            NAudioEngine.Instance.Play();
             _simulator = new Simulator(_simulatorItems, _channels.Where(c => !c.Disabled).ToList(), (int)(NAudioEngine.Instance.ChannelPosition * 1000));
             _simulator.ChangeChannelVisibility += Simulator_ChangeChannelVisibility;
             _simulator.ChangeSimulatorChannelVisibility += Simulator_ChangeSimulatorChannelVisibility;
-            NAudioEngine.Instance.Play();
             _simulator.Start();
             OnPropertyChanged("IsPlaying");
         }

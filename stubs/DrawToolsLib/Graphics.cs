@@ -33,7 +33,7 @@ namespace DrawToolsLib
             set { if (_isSelected != value) { _isSelected = value; RefreshDrawing(); } }
         }
 
-        /// <summary>null: dark (outline in ObjectColor); a colour: lit in that colour.</summary>
+        /// <summary>null: dark (outline in ObjectColor, dimmed); a colour: lit in that colour.</summary>
         public Color? LightColor
         {
             get { return _lightColor; }
@@ -51,8 +51,11 @@ namespace DrawToolsLib
         public abstract void Move(double dx, double dy);
         public abstract PropertiesGraphicsBase CreateSerializedObject();
 
-        /// <summary>Colour of the outline: the light colour when lit, else the object colour.</summary>
-        protected Color StrokeColor => LightColor ?? ObjectColor;
+        /// <summary>
+        /// Colour of the outline: the light colour when lit, else the object colour at a third of its
+        /// alpha, so lines, which have no fill, show on and off too.
+        /// </summary>
+        protected Color StrokeColor => LightColor ?? Color.FromArgb((byte)(ObjectColor.A / 3), ObjectColor.R, ObjectColor.G, ObjectColor.B);
         protected Brush FillBrush => LightColor.HasValue ? Frozen(new SolidColorBrush(LightColor.Value)) : null;
 
         protected static T Frozen<T>(T freezable) where T : Freezable
