@@ -471,21 +471,10 @@ namespace Xlights {
             if(Path.Length <= RECENT_FILE_LENGTH)
                 return Path;
 
+            // The root, "...\" and the file name, e.g. "C:\...\show.seq".
             StringBuilder returnPath = new StringBuilder();
             String tmpPath = Path;
-            String parentFolder = System.IO.Path.GetDirectoryName(tmpPath);
-            returnPath.Append(parentFolder);
-            tmpPath = tmpPath.Substring(0, tmpPath.Length - parentFolder.Length - 1);
-
-            while(returnPath.Length < RECENT_FILE_LENGTH) {
-                parentFolder = System.IO.Path.GetDirectoryName(tmpPath);
-                if((parentFolder.Length - returnPath.Length) < RECENT_FILE_LENGTH) {
-                    returnPath.Insert(0, parentFolder + "\\");
-                    if(tmpPath.Length - parentFolder.Length == 0)
-                        return returnPath.ToString();
-                    tmpPath = tmpPath.Substring(0, tmpPath.Length - parentFolder.Length);
-                }
-            }
+            returnPath.Append(System.IO.Path.GetFileName(tmpPath));
 
             returnPath.Insert(0, System.IO.Path.GetPathRoot(tmpPath) + @"...\");
             return returnPath.ToString();

@@ -101,6 +101,7 @@ namespace Xlights
                 }
                 SelectedIndex += 1;
             }
+            if (_selectedItemIndex >= _items.Count) return;
 
             int time = (int)(NAudioEngine.Instance.ChannelPosition * 1000);
 
@@ -149,6 +150,7 @@ namespace Xlights
             System.IO.FileStream f = null;
             try
             {
+                Stop();
                 NAudioEngine.Instance.CloseFile();
                 f = System.IO.File.OpenRead(path);
                 var bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
@@ -307,6 +309,7 @@ namespace Xlights
 
         public void Dispose()
         {
+            Stop();
             if (_controller != null) _controller.Dispose();
             _controller = null;
             NAudioEngine.Instance.Dispose();

@@ -95,6 +95,17 @@ namespace Xlights.Tests
             Assert.Equal(new[] { 1, 2 }, light.Shades.Select(s => s.Level));
         }
 
+        [Fact]
+        public void RecentFilesOverSixtyCharactersShowTheRootAndTheFileName()
+        {
+            string root = Path.GetPathRoot(Path.GetTempPath());
+            string longPath = Path.Combine(root, "Light shows", "Christmas 2026", "Front of the house", "Roof line", "show.seq");
+            string shortPath = Path.Combine(root, "Light shows", "show.seq");
+
+            Assert.Equal(root + @"...\show.seq", new RecentFile(longPath).ToString());
+            Assert.Equal(shortPath, new RecentFile(shortPath).ToString());
+        }
+
         public class TestLight : IControllerLightMetadata
         {
             public Type LightSimulator { get { return null; } }
