@@ -136,8 +136,8 @@ namespace Xlights
                 _simulator.Cancel();
                 _simulator.ChangeChannelVisibility -= new EventHandler<ChangeChannelVisibilityArgs>(_simulator_ChangeChannelVisibility);
                 _simulator = null;
-                ClearPorts();
             }
+            ClearPorts();
         }
 
         void ClearPorts()

@@ -164,7 +164,19 @@ namespace Xlights
 
         /// <summary>The song's length and play position in milliseconds, as the timeline counts.</summary>
         public double SongLength { get { return NAudioEngine.Instance.ChannelLength * 1000; } }
-        public double TimelinePosition { get { return NAudioEngine.Instance.ChannelPosition * 1000; } }
+        public double TimelinePosition
+        {
+            get { return NAudioEngine.Instance.ChannelPosition * 1000; }
+            // A seek while playing restarts the lights at the new position, as Pause then Play does.
+            set
+            {
+                bool playing = NAudioEngine.Instance.CanPause;
+                Pause();
+                NAudioEngine.Instance.ChannelPosition = value / 1000;
+                if (playing)
+                    Play();
+            }
+        }
 
         public double ZoomAmount
         {
@@ -759,8 +771,8 @@ namespace Xlights
         {
             if (NAudioEngine.Instance.CanStop)
                 NAudioEngine.Instance.Stop();
-            if (CancelSimulator())
-                ClearLights();
+            CancelSimulator();
+            ClearLights();
         }
 
         bool CancelSimulator()
@@ -1128,6 +1140,7 @@ namespace Xlights
         {
             RandomizerOn = false;
             CancelSimulator();
+            ClearLights();
             if (_controller != null)
                 _controller.Dispose();
             _controller = null;
