@@ -12,11 +12,12 @@ namespace MidiController
 
 		/// <summary>
 		/// Note force sent on power-on, limited to 0–127; larger values are ignored and the
-		/// previous value kept, e.g. setting 200 leaves 64 as 64.
+		/// previous value kept, e.g. setting 200 leaves 64 as 64. A new light starts at full force
+		/// 127, as a light without metadata does: a note-on of velocity 0 is a note-off.
 		/// </summary>
 		[ControllerCategory(typeof(Resources), "Midi_Light_Note_Category")]
-		[ControllerDisplayName(typeof(Resources), "Midi_Light_Note_Velocity_Description")]
-		[ControllerDescription(typeof(Resources), "Midi_Light_Note_Velocity_Name")]		
+		[ControllerDisplayName(typeof(Resources), "Midi_Light_Note_Velocity_Name")]
+		[ControllerDescription(typeof(Resources), "Midi_Light_Note_Velocity_Description")]		
 		public UInt16 Velocity
 		{
 			get { return _velocity;  }
@@ -29,7 +30,7 @@ namespace MidiController
 				_velocity = value;
 			}
 		}
-		private UInt16 _velocity = 0;
+		private UInt16 _velocity = 127;
 
 		[Browsable(false)]
 		public Type LightSimulator

@@ -37,9 +37,11 @@ namespace Xlights.Tests
             var factory = new MidiControllerFactory();
             var light = (MidiControllerLightMetadata)factory.CreateControllerLightMetadata(factory.GetControllerLightMetadataTypes().Single());
 
-            light.Velocity = 127;
+            // A note-on of velocity 0 is a note-off: a new light must come on.
+            Assert.InRange(light.Velocity, 1, 127);
+            light.Velocity = 100;
             light.Velocity = 128;
-            Assert.Equal(127, light.Velocity);
+            Assert.Equal(100, light.Velocity);
             Assert.Null(factory.CreateControllerLightMetadata(typeof(MidiControllerChannelMetadata)));
         }
 
