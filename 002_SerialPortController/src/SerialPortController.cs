@@ -95,11 +95,16 @@ namespace SerialPortController
 		public override bool ValidConnection()
 		{
 
-            // Echo check: sends 254 and expects the same byte back within READ_TIMEOUT. This
-            // assumes OpenConnection has already set _port.
+            // Echo check: sends 254 and expects the same byte back within READ_TIMEOUT. Without a
+            // port from OpenConnection, or without the echo in time, the connection is not valid.
+            if (_port == null)
+                return false;
             _port.Write(new byte[] {254}, 0, 1);
-            var returnByte = _port.ReadByte();
-	            return returnByte == 254;
+            try {
+                return _port.ReadByte() == 254;
+            } catch (TimeoutException) {
+                return false;
+            }
 		}
 	}
 }

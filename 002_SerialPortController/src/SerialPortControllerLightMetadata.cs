@@ -14,7 +14,7 @@ namespace SerialPortController
 {
 	/// <summary>
 	/// Shared range settings for every effect. When IncludeAll is set, StartIndex and EndIndex are
-	/// ignored and the range runs from 0 to PointCount.
+	/// ignored and the range runs from 0 to the last point, PointCount - 1.
 	/// </summary>
 	public abstract class SerialPortLightEffectsBase : IControllerLightMetadata, ICloneable
 	{
@@ -73,10 +73,10 @@ namespace SerialPortController
 				if ((meta == null) || (meta.EndIndex < meta.StartIndex))
 					return;
 
-				// Both ends are clamped to PointCount, and with IncludeAll the end is PointCount
-				// itself, so the last index can equal PointCount.
+				// Both ends are clamped to PointCount; with IncludeAll the end is the last point,
+				// PointCount - 1, or 0 for a graphic without points, which is lit as a whole.
 				int start = meta.IncludeAll ? 0 : Math.Min(meta.StartIndex, PointCount);
-				int end = meta.IncludeAll ? PointCount : Math.Min(meta.EndIndex, PointCount);
+				int end = meta.IncludeAll ? Math.Max(PointCount - 1, 0) : Math.Min(meta.EndIndex, PointCount);
 				// The range is inclusive, hence the +1: a 1000 ms duration over points 0..9 gives
 				// 10 slices of 100 ms each.
 				int sliceDuration = (int)(Duration.TotalMilliseconds / ((end - start) + 1));
@@ -193,7 +193,7 @@ namespace SerialPortController
 					return;
 
 				int start = meta.IncludeAll ? 0 : Math.Min(meta.StartIndex, PointCount);
-				int end = meta.IncludeAll ? PointCount : Math.Min(meta.EndIndex, PointCount);
+				int end = meta.IncludeAll ? Math.Max(PointCount - 1, 0) : Math.Min(meta.EndIndex, PointCount);
 				if ((start > end) || (meta.Colors.Count == 0))
 					return;
 
@@ -273,7 +273,7 @@ namespace SerialPortController
 					return;
 
 				int start = meta.IncludeAll ? 0 : Math.Min(meta.StartIndex, PointCount);
-				int end = meta.IncludeAll ? PointCount : Math.Min(meta.EndIndex, PointCount);
+				int end = meta.IncludeAll ? Math.Max(PointCount - 1, 0) : Math.Min(meta.EndIndex, PointCount);
 				// A Rate of 0 is rejected along with an empty range or an empty colour list.
 				if ((start > end) || (meta.Colors.Count == 0) || (meta.Rate == 0))
 					return;
