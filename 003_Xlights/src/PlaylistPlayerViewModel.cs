@@ -68,7 +68,7 @@ namespace Xlights
             {
                 try
                 {
-                    var f = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                    var f = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { Binder = new Utilities.ShowFileBinder() };
                     var items = (List<PlayListItem>)f.Deserialize(s);
 
                     SelectedIndex = -1;
@@ -153,7 +153,7 @@ namespace Xlights
                 Stop();
                 NAudioEngine.Instance.CloseFile();
                 f = System.IO.File.OpenRead(path);
-                var bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                var bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { Binder = new Utilities.ShowFileBinder() };
                 var surrogateSelector  = new System.Runtime.Serialization.SurrogateSelector();
                 surrogateSelector.AddSurrogate(
                typeof(ObservableCollection<ChannelItem>),

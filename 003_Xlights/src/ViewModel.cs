@@ -397,7 +397,7 @@ namespace Xlights
             surrogateSelector.AddSurrogate(typeof(ObservableCollection<ChannelItem>),
                 new StreamingContext(StreamingContextStates.All),
                 new ObservableCollectionSerializationSurrogate<ChannelItem>("ChannelItems"));
-            return new BinaryFormatter { SurrogateSelector = surrogateSelector };
+            return new BinaryFormatter { SurrogateSelector = surrogateSelector, Binder = new ShowFileBinder() };
         }
 
         /// <summary>

@@ -6,6 +6,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using Xlights.Utilities;
 using Xunit;
 
@@ -75,6 +76,18 @@ namespace Xlights.Tests
             Assert.Null(factory);
             Assert.Null(connection);
             Assert.Equal("Front", opened.Channels.Single().Name);
+        }
+
+        [Fact]
+        public void AFileHoldingAnyOtherTypeIsNotRead()
+        {
+            var file = ViewModel.CreateSimulationFile(new[] { new Channel("Front") }, null, null);
+            file.ConnectionProperties["Version"] = new Version(1, 2);
+            ViewModel.WriteSimulationFile(_path, file);
+
+            IControllerFactory factory;
+            IControllerConnectionMetadata connection;
+            Assert.Throws<SerializationException>(() => ViewModel.ReadSimulationFile(_path, out factory, out connection));
         }
 
         [Fact]

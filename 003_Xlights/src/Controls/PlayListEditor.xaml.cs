@@ -111,7 +111,7 @@ namespace Xlights.Controls
             {
                 using (Stream stream = new FileStream(dlg.FileName, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    BinaryFormatter formatter = new BinaryFormatter();
+                    BinaryFormatter formatter = new BinaryFormatter { Binder = new Utilities.ShowFileBinder() };
                     List<PlayListItem> items =    (List<PlayListItem>)formatter.Deserialize(stream);
                     _items.Clear();
                     foreach (PlayListItem item in items)
@@ -150,7 +150,7 @@ namespace Xlights.Controls
             {
                 using (Stream file = File.OpenRead(dlg.FileName))
                 {
-                    BinaryFormatter formatter = new BinaryFormatter();
+                    BinaryFormatter formatter = new BinaryFormatter { Binder = new Utilities.ShowFileBinder() };
                     SimulationFile simulationFile = formatter.Deserialize(file) as SimulationFile;
                     description = simulationFile.Description;
                 }
@@ -183,7 +183,7 @@ namespace Xlights.Controls
             {
                 using (Stream file = File.OpenRead(dlg.FileName))
                 {
-                    BinaryFormatter formatter = new BinaryFormatter();
+                    BinaryFormatter formatter = new BinaryFormatter { Binder = new Utilities.ShowFileBinder() };
                     SimulationFile simulationFile = formatter.Deserialize(file) as SimulationFile;
                 }
             }
