@@ -163,7 +163,8 @@ namespace Xlights
                 SimulationFile file = bf.Deserialize(f) as SimulationFile;
 
                 _delay = file.Delay;
-                _mp3Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), file.SoundFileName);
+                // Only the file name is taken, so the sound is written inside the temp folder.
+                _mp3Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileName(file.SoundFileName));
 
                 if (file.SoundData != null)
                 {
@@ -310,6 +311,7 @@ namespace Xlights
         public void Dispose()
         {
             Stop();
+            NAudioEngine.Instance.PropertyChanged -= new PropertyChangedEventHandler(Instance_PropertyChanged);
             if (_controller != null) _controller.Dispose();
             _controller = null;
             NAudioEngine.Instance.Dispose();

@@ -535,7 +535,8 @@ namespace Xlights
                 _backgroundImage = file.BackgroundImage;
                 if (file.SoundData != null)
                 {
-                    string soundPath = Path.Combine(Path.GetTempPath(), file.SoundFileName);
+                    // Only the file name is taken, so the sound is written inside the temp folder.
+                    string soundPath = Path.Combine(Path.GetTempPath(), Path.GetFileName(file.SoundFileName));
                     File.WriteAllBytes(soundPath, file.SoundData);
                     OpenSound(soundPath);
                 }
