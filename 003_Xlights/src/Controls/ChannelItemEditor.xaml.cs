@@ -25,6 +25,10 @@ namespace Xlights.Controls {
         private DateTime _startTime;
         private DateTime _endTime;
         private object _properties;
+        /// <summary>
+        /// Properties the items differ in and the user has not set: Save keeps each item's own value.
+        /// </summary>
+        private HashSet<string> _mixedProperties = new HashSet<string>();
 
         public ChannelItemEditor(IEnumerable<ChannelItem> channelItems) {
             InitializeComponent();
@@ -125,6 +129,8 @@ namespace Xlights.Controls {
                 foreach (var p in pList.Keys) {
                     if (pList[p] != null) {
                         _properties.GetType().GetProperty(p).SetValue(_properties, pList[p], null);
+                    } else {
+                        _mixedProperties.Add(p);
                     }
                 }
             }
@@ -202,7 +208,14 @@ namespace Xlights.Controls {
                     // Each item gets its own clone so later edits to one item's metadata don't
                     // reach the others; the cast assumes the metadata type implements
                     // IControllerLightMetadata.
-                    item.Metadata = (_properties as IControllerLightMetadata).Clone() as IControllerLightMetadata;
+                    var metadata = (_properties as IControllerLightMetadata).Clone() as IControllerLightMetadata;
+                    if (item.Metadata != null) {
+                        foreach (var name in _mixedProperties) {
+                            var p = _properties.GetType().GetProperty(name);
+                            p.SetValue(metadata, p.GetValue(item.Metadata, null), null);
+                        }
+                    }
+                    item.Metadata = metadata;
                 }
             }
         }
@@ -226,6 +239,8 @@ namespace Xlights.Controls {
         }
 
         private void PropertyGrid_PropertyValueChanged(object sender, Xceed.Wpf.Toolkit.PropertyGrid.PropertyValueChangedEventArgs e) {
+            // A value the user sets goes to every item.
+            _mixedProperties.Remove((e.OriginalSource as Xceed.Wpf.Toolkit.PropertyGrid.PropertyItem).PropertyDescriptor.Name);
             CanSave = true;
         }
 
