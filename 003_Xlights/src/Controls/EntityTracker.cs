@@ -119,14 +119,15 @@ namespace Xlights.Controls
                 _currenthandle = SizeDirection.NorthSouth;
                 return true;
             }
-            else if (p.X >= _parent.Bounds.Left && p.X <= _parent.Bounds.Left + CURSOR_DIRECTION_LENTH / _parent.Owner.ZoomAmount)
+            // The edge handles are inside the block.
+            else if (_parent.Hit(p) && p.X >= _parent.Bounds.Left && p.X <= _parent.Bounds.Left + CURSOR_DIRECTION_LENTH / _parent.Owner.ZoomAmount)
             {
                 _currenthandle = SizeDirection.West;
                 // The anchor is the opposite edge, and Resize keeps it fixed.
                 _currentpoint = new Point(_parent.Bounds.Right, _parent.Bounds.Bottom);
                 return true;
             }
-            else if (p.X >= _parent.Bounds.Right - CURSOR_DIRECTION_LENTH / _parent.Owner.ZoomAmount)
+            else if (_parent.Hit(p) && p.X >= _parent.Bounds.Right - CURSOR_DIRECTION_LENTH / _parent.Owner.ZoomAmount)
             {
                 _currenthandle = SizeDirection.East;
                 _currentpoint = new Point(_parent.Bounds.Left, _parent.Bounds.Bottom);
