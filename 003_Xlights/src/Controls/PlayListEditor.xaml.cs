@@ -353,8 +353,8 @@ namespace Xlights.Controls
             Vector diff = _startDrag - mousePos;
 
             if (e.LeftButton == MouseButtonState.Pressed &&
-                Math.Abs(diff.X) > SystemParameters.MinimumHorizontalDragDistance &&
-                Math.Abs(diff.Y) > SystemParameters.MinimumVerticalDragDistance)
+                (Math.Abs(diff.X) > SystemParameters.MinimumHorizontalDragDistance ||
+                Math.Abs(diff.Y) > SystemParameters.MinimumVerticalDragDistance))
             {
                 Object item = UIHelper.GetObjectDataFromPoint(lvwItems, e.GetPosition(lvwItems));
                 if (item == null || !(item is PlayListItem))
@@ -373,6 +373,9 @@ namespace Xlights.Controls
             PlayListItem source = e.Data.GetData("PlayListItem") as PlayListItem;
             int sourceIndex = _items.IndexOf(source);
             int targetIndex = _items.IndexOf(item as PlayListItem);
+            // Data that is no row of this list, such as a file, is not dropped.
+            if (sourceIndex < 0)
+                return;
             _items.Move(sourceIndex, targetIndex);
             SetEnabled();
             CanSave = true;

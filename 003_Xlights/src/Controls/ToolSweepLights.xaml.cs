@@ -128,8 +128,8 @@ namespace Xlights.Controls
             lvwItems.SelectedIndex = ind;
             SetEnabled();
 
-            // Sets CanSave directly, without CheckCanSave's time and include tests.
-            CanSave = true;
+            // OK follows the time and include tests of CheckCanSave, as for any other edit.
+            CheckCanSave();
         }
         void MoveDown()
         {
@@ -142,7 +142,7 @@ namespace Xlights.Controls
             lvwItems.SelectedIndex = ind;
             SetEnabled();
 
-            CanSave = true;
+            CheckCanSave();
         }
 
         public bool CanSave
@@ -244,11 +244,11 @@ namespace Xlights.Controls
             Point mousePos = e.GetPosition(null);
             Vector diff = _startDrag - mousePos;
 
-            // Both axes must pass the system drag threshold, so a purely horizontal or vertical
-            // move never starts a drag.
+            // A move past the system drag threshold on either axis starts a drag, so a row dragged
+            // straight up or down is moved.
             if (e.LeftButton == MouseButtonState.Pressed
-                && (Math.Abs(diff.X) > SystemParameters.MinimumHorizontalDragDistance)
-                && (Math.Abs(diff.Y) > SystemParameters.MinimumVerticalDragDistance))
+                && ((Math.Abs(diff.X) > SystemParameters.MinimumHorizontalDragDistance)
+                || (Math.Abs(diff.Y) > SystemParameters.MinimumVerticalDragDistance)))
             {
                 object item = UIHelper.GetObjectDataFromPoint(lvwItems, e.GetPosition(lvwItems));
 
@@ -274,10 +274,12 @@ namespace Xlights.Controls
             int sourceIndex = _items.IndexOf(source);
             int targetIndex = _items.IndexOf(item as ChannelInclude);
 
-            // Items between the two indices shift by one. A dragged object not in this list gives
-            // index -1, which Move rejects.
+            // Items between the two indices shift by one. Data that is no row of this list gives
+            // index -1 and is not dropped.
+            if (sourceIndex < 0)
+                return;
             _items.Move(sourceIndex, targetIndex);
-            CanSave = true;
+            CheckCanSave();
         }
     }
 }
