@@ -7,7 +7,7 @@ namespace Xlights
 {
     /// <summary>
     /// Base for add-on light simulators; the host fills the properties before calling Execute on a
-    /// pool thread.
+    /// thread of its own.
     /// </summary>
     public abstract class LightSimulatorBase
     {
@@ -68,7 +68,7 @@ namespace Xlights
         #region Methods
 
         /// <summary>
-        /// Runs on a pool thread; returning ends the simulation and unhooks the colour event.
+        /// Runs on a thread of its own; returning ends the simulation and unhooks the colour event.
         /// </summary>
         public abstract void Execute();
 

@@ -15,13 +15,14 @@ namespace Xlights
     {
         #region Members
 
-        private ManualResetEvent _exitEvent = new ManualResetEvent(false);
+        private ManualResetEvent _exitEvent;
         private List<SimulatorChannel> _channels = new List<SimulatorChannel>();
         private object _syncObject = new object();
         private Stopwatch _timer = new Stopwatch();
         /// <summary>
-        /// Keys are the pool threads currently running a light simulator; Cancel drains this set,
-        /// so every entry must be removed by its own thread when it finishes.
+        /// Keys are the threads currently running a light simulator, each added as it is started;
+        /// Cancel drains this set, so every entry must be removed by its own thread when it
+        /// finishes.
         /// </summary>
         private Dictionary<Thread, DateTime> _lightSimulatorThreads = new Dictionary<Thread, DateTime>();
         private CountdownEvent _countDownEvent;
@@ -63,8 +64,7 @@ namespace Xlights
 
         public Simulator(IEnumerable<SimulatorItem> simulatorItems, IEnumerable<Channel> channels, int startInterval)
         {
-            // The settings delay shifts only the stored interval; channels below are still built
-            // from the raw startInterval.
+            // The settings delay shifts the interval the channels below are built from.
             _startInterval = startInterval + Properties.Settings.Default.SimulationDelay;
 
             // In case channels was a filter
@@ -73,7 +73,7 @@ namespace Xlights
             {
                 length++;
                 if (channel.Items.Count == 0) continue;
-                _channels.Add(new SimulatorChannel(length, channel, startInterval));
+                _channels.Add(new SimulatorChannel(length, channel, _startInterval));
             }
 
             if (simulatorItems != null)
@@ -103,6 +103,10 @@ namespace Xlights
 
         public void Start()
         {
+            // A fresh exit event per run, made before the first light simulator below so that all
+            // of them wait on the one Cancel sets; it is closed once all channel threads have
+            // counted down.
+            _exitEvent = new ManualResetEvent(false);
             // Double check that nothing should be initialized to high before starting the thread
             foreach (SimulatorChannel channel in _channels)
             {
@@ -158,9 +162,6 @@ namespace Xlights
 
         private void ManagerThread()
         {
-            // A fresh exit event per run; Cancel sets whichever one is current, and the old one is
-            // closed once all channel threads have counted down.
-            _exitEvent = new ManualResetEvent(false);
             // One count per channel thread; each thread signals exactly once, on exit or on
             // completion, so Wait returns only when all are done.
             _countDownEvent = new CountdownEvent(_channels.Count);
@@ -226,8 +227,8 @@ namespace Xlights
                 return;
 
             bool customSimulatorController = false;
-            // Only power-on events with a simulator type start simulators, one pool work item per
-            // graphic.
+            // Only power-on events with a simulator type start simulators, one background thread
+            // per graphic, so Cancel can join it and abort only its own thread.
             if (powerOn && lightMetadata != null && lightMetadata.LightSimulator != null)
             {
                 customSimulatorController = true;
@@ -242,7 +243,12 @@ namespace Xlights
                         pointCount = (ushort)(graphic as GraphicsMultiPointLine).GetPoints().Length;
 
                     threadArgs = new LightSimulatorThreadArgs(lightMetadata.LightSimulator, graphic, lightMetadata, pointCount, duration);
-                    ThreadPool.QueueUserWorkItem(LaunchSimulatorThread, threadArgs);
+                    var thread = new Thread(LaunchSimulatorThread) { IsBackground = true };
+                    lock (_lightSimulatorThreads)
+                    {
+                        _lightSimulatorThreads[thread] = DateTime.Now;
+                        thread.Start(threadArgs);
+                    }
                 }
             }
 
