@@ -58,7 +58,10 @@ namespace Xlights
                         if (_times[_times.Count - 1].EndTime >= thisStartTime)
                             thisStartTime = _times[_times.Count - 1].EndTime;
 
-                        _times.Add(new SimulatorTime(thisStartTime, thisEndTime, new TimeSpan(0, 0, 0, 0, thisEndTime - thisStartTime), itemsSorted[x].Metadata));
+                        // An item that ends within the one before adds no time of its own, and
+                        // nothing to switch off.
+                        if (thisStartTime < thisEndTime)
+                            _times.Add(new SimulatorTime(thisStartTime, thisEndTime, new TimeSpan(0, 0, 0, 0, thisEndTime - thisStartTime), itemsSorted[x].Metadata));
                     }
                 }
                 x += 1;

@@ -133,7 +133,8 @@ namespace Xlights.Editing
 				case EditOperation.GraphicsPoints:
 					if (value != null)
 					{
-						Point[] points = (Point[])value;
+						// Scaled on a copy, so the stored points stay as they were for the next undo or redo.
+						Point[] points = (Point[])((Point[])value).Clone();
 						Size diff = GetSizeDiff();
 						for (int i = 0; i < points.Length; i++)
 						{
