@@ -87,10 +87,10 @@ namespace Xlights
 
                 // The new channel is switched on before the previous one is switched off, so there
                 // is no gap with all lights dark. In random mode the same channel can be picked
-                // twice, getting on then off.
+                // twice, and then it stays on.
                 OnSwitchChannel(nextChannel, true);
 
-                if (prevChannel >= 0)
+                if (prevChannel >= 0 && prevChannel != nextChannel)
                     OnSwitchChannel(prevChannel, false);
 
                 prevChannel = nextChannel;

@@ -46,6 +46,15 @@ namespace Xlights.Tests
         }
 
         [Fact]
+        public void ARandomPickOfTheLitChannelLeavesItOn()
+        {
+            var seen = Run(true, 1, 5);
+
+            Assert.True(seen.Count >= 5);
+            Assert.All(seen, e => Assert.True(e.PowerOn));
+        }
+
+        [Fact]
         public void StopEndsTheSwitching()
         {
             var seen = Run(false, 2, 3);
