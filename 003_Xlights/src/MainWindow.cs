@@ -95,7 +95,10 @@ namespace Xlights {
         public object Clone() {
             Channel channel = this.MemberwiseClone() as Channel;
             // MemberwiseClone copies references, so the item list and property dictionary are
-            // replaced with fresh ones. Otherwise both channels would share one list.
+            // replaced with fresh ones. Otherwise both channels would share one list. The clone
+            // starts without the original's listeners.
+            channel.PropertyChanged = null;
+            channel.PropertyChanging = null;
             channel.Items = new ObservableCollection<ChannelItem>();
             channel.ChannelProperties = new SerializableDictionary<string, object>();
             if(_channelMetadata != null)
@@ -230,6 +233,9 @@ namespace Xlights {
         #region ICloneable Members
         public object Clone() {
             ChannelItem item = this.MemberwiseClone() as ChannelItem;
+            // The clone starts without the original's listeners.
+            item.PropertyChanged = null;
+            item.PropertyChanging = null;
             // MemberwiseClone would share the Entity with the original. The clone gets its own
             // Entity with copied bounds, so changing one item's bounds leaves the other's alone.
             item.Entity = new Entity(null);

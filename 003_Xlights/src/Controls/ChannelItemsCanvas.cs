@@ -202,7 +202,7 @@ namespace Xlights.Controls
                 Channel channel = Channels[row];
                 if (channel == null || !_channels.Add(channel))
                     continue;
-                // Channel.Clone copies handlers too, so any copy is taken off first.
+                // A handler already added is taken off first, so it is never added twice.
                 channel.PropertyChanged -= Channel_PropertyChanged;
                 channel.PropertyChanged += Channel_PropertyChanged;
                 channel.Items.CollectionChanged += ChannelItems_CollectionChanged;
