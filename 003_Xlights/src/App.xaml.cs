@@ -71,8 +71,8 @@ namespace Xlights
 
         private Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
         {
-            // Keeps only the simple name before the first comma of the full assembly name.
-            string name = args.Name.Substring(0, args.Name.IndexOf(','));
+            // Keeps only the simple name of the full assembly name, which may be the simple name alone.
+            string name = new AssemblyName(args.Name).Name;
             // Satellite resource lookups return null so the normal fallback to neutral resources
             // applies.
             if (name.EndsWith(".resources"))

@@ -199,10 +199,9 @@ namespace Xlights.Controls
 
         if (bounds.Bottom > sel.Bottom)
           sel.Height = bounds.Bottom - sel.Y;
-
-        shape.Selected = true;
       }
 
+      shape.Selected = true;
       UpdateSelectedItem();
     }
 

@@ -147,9 +147,12 @@ namespace Xlights.Utilities
             // Strings and the Type are shared with the clone, while the list is replaced below so
             // that edits to one copy's list don't reach the other.
             CustomPropertySettings clone = MemberwiseClone() as CustomPropertySettings;
+            // The clone starts without the original's listeners.
+            clone.PropertyChanged = null;
 
-            // Make a deep copy of this list
+            // Make a deep copy of this list, which reports its changes as the clone's
             clone.SelectableValues = new ObservableCollection<string>();
+            clone.SelectableValues.CollectionChanged += (sender, e) => clone.OnPropertyChanged("SelectableValues");
             foreach (string value in this.SelectableValues)
                 clone.SelectableValues.Add(value);
 
