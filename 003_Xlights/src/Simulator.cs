@@ -21,8 +21,8 @@ namespace Xlights
         private Stopwatch _timer = new Stopwatch();
         /// <summary>
         /// Keys are the threads currently running a light simulator, each added as it is started;
-        /// Cancel drains this set, so every entry must be removed by its own thread when it
-        /// finishes.
+        /// Cancel drains this set, and each entry is removed by its own thread when it finishes or
+        /// by Cancel once it joined or aborted it.
         /// </summary>
         private Dictionary<Thread, DateTime> _lightSimulatorThreads = new Dictionary<Thread, DateTime>();
         private CountdownEvent _countDownEvent;
@@ -154,6 +154,9 @@ namespace Xlights
                         // Threads can unregister themselves while we're trying to exit.                    
                         if (thread != null && !thread.Join(JOIN_TIMEOUT))
                             thread.Abort();
+                        // A thread aborted before its simulator began cannot remove itself.
+                        lock (_lightSimulatorThreads)
+                            _lightSimulatorThreads.Remove(thread);
                     }
                 }
             }
