@@ -232,6 +232,8 @@ namespace Xlights.Controls
         { 
             btnMoveUp.IsEnabled = lvwItems.SelectedIndex > 0;
             btnMoveDown.IsEnabled = lvwItems.SelectedIndex >= 0 && lvwItems.SelectedIndex < lvwItems.Items.Count - 1;
+            // Both work on the selected row.
+            btnResetPath.IsEnabled = btnRemove.IsEnabled = lvwItems.SelectedIndex >= 0;
         }
 
         #endregion
