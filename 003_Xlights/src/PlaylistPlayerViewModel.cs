@@ -93,7 +93,8 @@ namespace Xlights
         {
             if (!NAudioEngine.Instance.CanPlay) return;
 
-            while (_selectedItemIndex < _items.Count)
+            // Nothing plays while no show is selected (-1).
+            while (_selectedItemIndex >= 0 && _selectedItemIndex < _items.Count)
             {
                 if (_items[_selectedItemIndex].Found && _validFile)
                 {
@@ -101,7 +102,7 @@ namespace Xlights
                 }
                 SelectedIndex += 1;
             }
-            if (_selectedItemIndex >= _items.Count) return;
+            if (_selectedItemIndex < 0 || _selectedItemIndex >= _items.Count) return;
 
             int time = (int)(NAudioEngine.Instance.ChannelPosition * 1000);
 
