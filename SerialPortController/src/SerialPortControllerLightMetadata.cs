@@ -200,19 +200,18 @@ namespace SerialPortController
 				// Duration is split by colour count: 3 colours over 900 ms gives 300 ms per
 				// colour.
 				int sliceDuration = (int)(Duration.TotalMilliseconds / meta.Colors.Count);
-				int pointIndex = 0;
+				int colorIndex = 0;
 
 				var points = new int[(end - start) + 1];
-				int sliceIndex = 0;
-				for (int lightIndex = start; lightIndex <= end; lightIndex++, sliceIndex++)
-					points[sliceIndex] = lightIndex;
+				int pointIndex = 0;
+				for (int lightIndex = start; lightIndex <= end; lightIndex++, pointIndex++)
+					points[pointIndex] = lightIndex;
 
 				while (true) {
-					// pointIndex here counts colours, not points; false is passed here, where the
-					// other effects pass true.
-					OnLightSimulatorColorChange(meta.Colors[pointIndex], points, 0xFF, false);
-					pointIndex++;
-					if (pointIndex >= meta.Colors.Count)
+					// false is passed here, where the other effects pass true.
+					OnLightSimulatorColorChange(meta.Colors[colorIndex], points, 0xFF, false);
+					colorIndex++;
+					if (colorIndex >= meta.Colors.Count)
 						return;
 					if (ExitEvent.WaitOne(sliceDuration))
 						return;
@@ -278,7 +277,7 @@ namespace SerialPortController
 				if ((start > end) || (meta.Colors.Count == 0) || (meta.Rate == 0))
 					return;
 
-				int lightIndex = start;
+				int step = start;
 
 				var pointIndexes = new int[(end - start) + 1];
 				int pointIndex = 0;
@@ -291,10 +290,10 @@ namespace SerialPortController
 
 				while (true) {
 					OnLightSimulatorColorChange(meta.Colors[random.Next(0, meta.Colors.Count)], pointIndexes, 0xFF, true);
-					// lightIndex only counts iterations: the loop makes (end - start + 1) colour
+					// step only counts iterations: the loop makes (end - start + 1) colour
 					// changes, e.g. 5 for points 2..6, and never indexes with it.
-					lightIndex++;
-					if (lightIndex > end)
+					step++;
+					if (step > end)
 						return;
 					if (ExitEvent.WaitOne(meta.Rate))
 						return;
