@@ -44,7 +44,6 @@ namespace Xlights
             {
                 LightSimulator = lightSimulator;
                 Graphics = graphics;
-                LightSimulator = lightSimulator;
                 LightMetadata = lightMetadata;
                 PointCount = pointCount;
                 Duration = duration;
@@ -68,12 +67,12 @@ namespace Xlights
             _startInterval = startInterval + Properties.Settings.Default.SimulationDelay;
 
             // In case channels was a filter
-            int length = -1;
+            int channelIndex = -1;
             foreach (Channel channel in channels)
             {
-                length++;
+                channelIndex++;
                 if (channel.Items.Count == 0) continue;
-                _channels.Add(new SimulatorChannel(length, channel, _startInterval));
+                _channels.Add(new SimulatorChannel(channelIndex, channel, _startInterval));
             }
 
             if (simulatorItems != null)
@@ -262,7 +261,7 @@ namespace Xlights
 
         private void LaunchSimulatorThread(object stateInfo)
         {
-            LightSimulatorThreadArgs sender = (LightSimulatorThreadArgs)stateInfo;
+            LightSimulatorThreadArgs threadArgs = (LightSimulatorThreadArgs)stateInfo;
             lock (_lightSimulatorThreads)
             {
                 // Registered before the simulator is built so Cancel can find and abort it even
@@ -274,17 +273,17 @@ namespace Xlights
             {
                 // The type is created through its public parameterless constructor; a type not
                 // derived from LightSimulatorBase is skipped.
-                lightSimulator = Activator.CreateInstance(sender.LightSimulator) as LightSimulatorBase;
+                lightSimulator = Activator.CreateInstance(threadArgs.LightSimulator) as LightSimulatorBase;
                 if (lightSimulator == null)
                     return;
 
                 // The simulator waits on the same exit event as the channel threads, so Cancel
                 // stops both.
                 lightSimulator.ExitEvent = new ExitWaitHandle(_exitEvent);
-                lightSimulator.Duration = sender.Duration;
-                lightSimulator.LightMetadata = sender.LightMetadata;
-                lightSimulator.PointCount = sender.PointCount;
-                lightSimulator.Graphics = sender.Graphics;
+                lightSimulator.Duration = threadArgs.Duration;
+                lightSimulator.LightMetadata = threadArgs.LightMetadata;
+                lightSimulator.PointCount = threadArgs.PointCount;
+                lightSimulator.Graphics = threadArgs.Graphics;
                 lightSimulator.LightSimulatorColorChange += new EventHandler<LightSimulatorColorChangeEventArgs>(simulator_LightSimulatorColorChange);
                 lightSimulator.Execute();
             }

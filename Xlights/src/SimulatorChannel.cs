@@ -29,7 +29,7 @@ namespace Xlights
             List<ChannelItem> itemsSorted = channel.Items.OrderBy(a => a.StartTime).ThenBy(b => b.EndTime).ToList();
             // startInterval is in milliseconds; one millisecond is 10000 ticks, so 1500 gives a
             // DateTime 1.5 s after DateTime's zero.
-            DateTime startTime = new DateTime((long)(10000 * startInterval));
+            DateTime startTime = new DateTime((long)(TimeSpan.TicksPerMillisecond * startInterval));
             int x = 0;
             while (x < itemsSorted.Count)
             {

@@ -50,7 +50,7 @@ namespace Xlights.Editing
             set;
         }
 
-        #region GraphicsItem Members
+        #region IComposite Members
 
         public void Undo()
 		{

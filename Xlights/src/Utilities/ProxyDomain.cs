@@ -6,11 +6,11 @@ namespace Xlights.Utilities
     class ProxyDomain : MarshalByRefObject
     {
         //This runs in the child app domain
-        public Assembly GetAssembly(string AssemblyPath)
+        public Assembly GetAssembly(string assemblyPath)
         {
             try
             {
-                return Assembly.LoadFrom(AssemblyPath);
+                return Assembly.LoadFrom(assemblyPath);
             }
             catch (Exception ex)
             {

@@ -32,7 +32,7 @@ namespace Xlights
 
         public bool Start(int channelCount)
         {
-            _randomize = (bool)Xlights.Properties.Settings.Default.RandomizerIsRandom;
+            _randomize = Xlights.Properties.Settings.Default.RandomizerIsRandom;
             // Interval is in seconds; it is converted to milliseconds at the wait.
             _changeInterval = Xlights.Properties.Settings.Default.RandomizerInterval;
             _channelCount = channelCount;
