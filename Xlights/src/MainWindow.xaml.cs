@@ -135,8 +135,8 @@ namespace Xlights
         void ShowSettings(GraphicsBase graphics)
         {
             _showingSettings = true;
-            var name = typeof(Colors).GetProperties().FirstOrDefault(p => (Color)p.GetValue(null, null) == graphics.ObjectColor);
-            cboColor.SelectedItem = name == null ? null : name.Name;
+            var colorProperty = typeof(Colors).GetProperties().FirstOrDefault(p => (Color)p.GetValue(null, null) == graphics.ObjectColor);
+            cboColor.SelectedItem = colorProperty == null ? null : colorProperty.Name;
             cboLineWidth.SelectedItem = graphics.LineWidth;
             chkMultiColor.IsChecked = graphics.UseMultiColor;
             _showingSettings = false;

@@ -29,16 +29,14 @@ namespace Xlights
             VirtualizingStackPanel scroller =
               (VirtualizingStackPanel)typeof(ItemsControl).InvokeMember("_itemsHost",
                   BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, lv, null);
-            double oldscrollableheight = scroller.ScrollOwner.ScrollableHeight;
+            double scrollableHeight = scroller.ScrollOwner.ScrollableHeight;
 
-            // Scroll to selected item            
-            double newscrollabelheight = oldscrollableheight;
+            // Scroll to selected item
             // The offset is proportional to the item's position. A scrollable height of 300 with
             // item 5 of 20 gives 300 * 5 / 20 = 75.
-            double offset = newscrollabelheight * lv.SelectedIndex / lv.Items.Count;
+            double offset = scrollableHeight * lv.SelectedIndex / lv.Items.Count;
 
             scroller.SetVerticalOffset(offset);
-            return;
         }
     }
 }

@@ -18,7 +18,7 @@ namespace Xlights
         RelayCommand _pauseCommand;
         RelayCommand _stopCommand;
         double _delay;
-        string _mp3Path;
+        string _soundFilePath;
         bool _validFile = false;
         IControllerFactory _controllerFactory;
         IControllerConnectionMetadata _connectionMetadata;
@@ -32,14 +32,14 @@ namespace Xlights
         public event PropertyChangedEventHandler PropertyChanged;
         public PlaylistPlayerViewModel()
         {
-            _browseProjectCommand = new RelayCommand(new Action<object>((object a) => { LoadProject(); }));
-            _playCommand = new RelayCommand(new Action<object>((object a) => { Play(); }));
-            _pauseCommand = new RelayCommand(new Action<object>((object a) => { Pause(); }));
-            _stopCommand = new RelayCommand(new Action<object>((object a) => { Stop(); }));
-            NAudioEngine.Instance.PropertyChanged += new PropertyChangedEventHandler(Instance_PropertyChanged);
+            _browseProjectCommand = new RelayCommand(a => LoadProject());
+            _playCommand = new RelayCommand(a => Play());
+            _pauseCommand = new RelayCommand(a => Pause());
+            _stopCommand = new RelayCommand(a => Stop());
+            NAudioEngine.Instance.PropertyChanged += new PropertyChangedEventHandler(Audio_PropertyChanged);
         }
 
-        void Instance_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        void Audio_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "CanPlay")
             {
@@ -64,12 +64,12 @@ namespace Xlights
 
             if (!result.HasValue || !result.Value) return;
 
-            using (System.IO.FileStream s = new System.IO.FileStream(dialog.FileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+            using (System.IO.FileStream stream = new System.IO.FileStream(dialog.FileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
             {
                 try
                 {
-                    var f = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { Binder = new Utilities.ShowFileBinder() };
-                    var items = (List<PlayListItem>)f.Deserialize(s);
+                    var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { Binder = new Utilities.ShowFileBinder() };
+                    var items = (List<PlayListItem>)formatter.Deserialize(stream);
 
                     SelectedIndex = -1;
                     _items.Clear();
@@ -148,41 +148,41 @@ namespace Xlights
 
         void OpenFile(string path)
         {
-            System.IO.FileStream f = null;
+            System.IO.FileStream stream = null;
             try
             {
                 Stop();
                 NAudioEngine.Instance.CloseFile();
-                f = System.IO.File.OpenRead(path);
-                var bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { Binder = new Utilities.ShowFileBinder() };
+                stream = System.IO.File.OpenRead(path);
+                var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { Binder = new Utilities.ShowFileBinder() };
                 var surrogateSelector  = new System.Runtime.Serialization.SurrogateSelector();
                 surrogateSelector.AddSurrogate(
                typeof(ObservableCollection<ChannelItem>),
                new System.Runtime.Serialization.StreamingContext(System.Runtime.Serialization.StreamingContextStates.All),
                    new Utilities.ObservableCollectionSerializationSurrogate<ChannelItem>("ChannelItems"));
-                bf.SurrogateSelector = surrogateSelector;
-                SimulationFile file = bf.Deserialize(f) as SimulationFile;
+                formatter.SurrogateSelector = surrogateSelector;
+                SimulationFile file = formatter.Deserialize(stream) as SimulationFile;
 
                 _delay = file.Delay;
                 // Only the file name is taken, so the sound is written inside the temp folder.
-                _mp3Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileName(file.SoundFileName));
+                _soundFilePath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileName(file.SoundFileName));
 
                 if (file.SoundData != null)
                 {
-                    using (System.IO.FileStream fs = new System.IO.FileStream(_mp3Path, System.IO.FileMode.Create, System.IO.FileAccess.Write))
+                    using (System.IO.FileStream fs = new System.IO.FileStream(_soundFilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write))
                     {
                         fs.Write(file.SoundData, 0, file.SoundData.Length);
                     }
-                    NAudioEngine.Instance.OpenFile(_mp3Path);
+                    NAudioEngine.Instance.OpenFile(_soundFilePath);
                 }
 
-                Type listType;
+                Type factoryType;
                 if (!String.IsNullOrEmpty(file.ConnectionFactoryInterface))
                 {
-                    listType = ViewModel.GetTypeFromLoadedAssemblies(file.ConnectionFactoryInterface);
-                    if (listType != null)
+                    factoryType = ViewModel.GetTypeFromLoadedAssemblies(file.ConnectionFactoryInterface);
+                    if (factoryType != null)
                     {
-                        _controllerFactory = Activator.CreateInstance(listType) as IControllerFactory;
+                        _controllerFactory = Activator.CreateInstance(factoryType) as IControllerFactory;
                         _connectionMetadata = _controllerFactory.CreateControllerMetadata();
                         ViewModel.PopulateObjectFromDictionary(file.ConnectionProperties, _connectionMetadata);
                         InitializeController();
@@ -190,9 +190,8 @@ namespace Xlights
                 }
 
                 _channels.Clear();
-                foreach (Channel item in file.Channels)
+                foreach (Channel channel in file.Channels)
                 {
-                    var channel = item;
                     _channels.Add(channel);
                     if (_controllerFactory != null)
                     {
@@ -209,17 +208,16 @@ namespace Xlights
                     _simulatorItems.Add(item);
                     if (!string.IsNullOrEmpty(fileItem.ChannelName))
                     {
-                        foreach (var channelItem in _channels)
+                        foreach (var channel in _channels)
                         {
-                            var channel = channelItem;
                             if (String.Compare(channel.Name, fileItem.ChannelName) == 0)
                             {
                                 item.Channel = channel;
-                                foreach (ChannelItem cItem in channel.Items)
+                                foreach (ChannelItem channelItem in channel.Items)
                                 {
-                                    if (cItem.Metadata == null && item.Graphics.MetadataType != null)
-                                        cItem.Metadata = Activator.CreateInstance(item.Graphics.MetadataType) as IControllerLightMetadata;
-                                    ViewModel.PopulateObjectFromDictionary(cItem.ChannelItemProperties, cItem.Metadata);
+                                    if (channelItem.Metadata == null && item.Graphics.MetadataType != null)
+                                        channelItem.Metadata = Activator.CreateInstance(item.Graphics.MetadataType) as IControllerLightMetadata;
+                                    ViewModel.PopulateObjectFromDictionary(channelItem.ChannelItemProperties, channelItem.Metadata);
                                 }
                                 break;
                             }
@@ -235,7 +233,7 @@ namespace Xlights
             }
             finally
             {
-                if (f != null) f.Close();
+                if (stream != null) stream.Close();
             }
         }
 
@@ -312,7 +310,7 @@ namespace Xlights
         public void Dispose()
         {
             Stop();
-            NAudioEngine.Instance.PropertyChanged -= new PropertyChangedEventHandler(Instance_PropertyChanged);
+            NAudioEngine.Instance.PropertyChanged -= new PropertyChangedEventHandler(Audio_PropertyChanged);
             if (_controller != null) _controller.Dispose();
             _controller = null;
             NAudioEngine.Instance.Dispose();
