@@ -109,13 +109,13 @@ namespace Xlights.Controls {
                                     foreach (object e in value as IEnumerable) {
                                         valueList.Add(e);
                                     }
-                                    var keyList = new List<object>();
+                                    var sharedList = new List<object>();
                                     foreach (object e in pList[p.Name] as IEnumerable) {
-                                        keyList.Add( e );
+                                        sharedList.Add( e );
                                     }
-                                    var keySet = new HashSet<object>(valueList);
-                                    keySet.SymmetricExceptWith( keyList );
-                                    if( keySet.Count != 0 ) pList[p.Name] = null;
+                                    var difference = new HashSet<object>(valueList);
+                                    difference.SymmetricExceptWith( sharedList );
+                                    if( difference.Count != 0 ) pList[p.Name] = null;
                                 } else {
                                     if (!Object.Equals(value, pList[p.Name])) {
                                         pList[p.Name] = null;

@@ -22,15 +22,15 @@ namespace Xlights.Controls
         public ChannelTimesEditor(Channel channel)
         {
             InitializeComponent();
-            _okCommand = new RelayCommand(new Action<object>((object a) => { DialogResult = true; Close(); }));
-            _cancelCommand = new RelayCommand(new Action<object>((object a) => { DialogResult = false; Close(); }));
-            _removeTimeCommand = new RelayCommand(new Action<object>((object a) => { RemoveItem(); }));
+            _okCommand = new RelayCommand(a => { DialogResult = true; Close(); });
+            _cancelCommand = new RelayCommand(a => { DialogResult = false; Close(); });
+            _removeTimeCommand = new RelayCommand(a => RemoveItem());
             var list = channel.Items.OrderBy(a => a.StartTime).ThenBy(b => b.EndTime).ToList();
             foreach (var item in list)
             {
                 var ct = new ChannelTimes(new DateTime(item.StartTime.Ticks), new DateTime(item.EndTime.Ticks), item.Metadata);
                 ct.ItemIndex = channel.Items.IndexOf(item);
-                ct.PropertyChanged += new PropertyChangedEventHandler((sender,e) => { CanSave = true; });
+                ct.PropertyChanged += (sender, e) => { CanSave = true; };
                 _times.Add(ct);
             }
             

@@ -36,16 +36,16 @@ namespace Xlights.Controls
             InitializeComponent();
 
             this.Title = Xlights.Properties.Resources.MetadataEditor_Title_Channel;
-            _okCommand = new Commands.RelayCommand(new Action<object>(a =>
+            _okCommand = new Commands.RelayCommand(a =>
             {
                 DialogResult = true;
                 Close();
-            }));
-            _cancelCommand = new Commands.RelayCommand(new Action<object>(a =>
+            });
+            _cancelCommand = new Commands.RelayCommand(a =>
             {
                 DialogResult = false;
                 Close();
-            }));
+            });
 
             // Existing channel metadata is edited in place. Otherwise new metadata is created and
             // attached to the channel at once, so it stays attached even if the dialog is
@@ -67,16 +67,16 @@ namespace Xlights.Controls
             this.Title = Xlights.Properties.Resources.MetadataEditor_Title_Controller;
             ShowController = true;
 
-            _okCommand = new Commands.RelayCommand(new Action<object>(a =>
+            _okCommand = new Commands.RelayCommand(a =>
             {
                 DialogResult = true;
                 Close();
-            }));
-            _cancelCommand = new Commands.RelayCommand(new Action<object>(a =>
+            });
+            _cancelCommand = new Commands.RelayCommand(a =>
             {
                 DialogResult = false;
                 Close();
-            }));
+            });
 
             // A given connection takes precedence over creating fresh metadata from the factory.
             if (connection != null)

@@ -275,7 +275,7 @@ namespace Xlights.Controls
             dc.DrawRectangle(null, _selectionPen, _owner.ZoomRect(Bounds));
         }
 
-        internal void DrawSelected(DrawingContext dc, bool primary)
+        internal void DrawSelected(DrawingContext dc, bool secondary)
         {
             dc.DrawRectangle(null, _selectionPen, _owner.ZoomRect(Bounds));
         }

@@ -22,7 +22,7 @@ namespace Xlights.Controls
         #endregion
 
         #region Constants
-        const int CURSOR_DIRECTION_LENTH = 3;
+        const int CURSOR_DIRECTION_LENGTH = 3;
         #endregion
 
         #region Members
@@ -120,14 +120,14 @@ namespace Xlights.Controls
                 return true;
             }
             // The edge handles are inside the block.
-            else if (_parent.Hit(p) && p.X >= _parent.Bounds.Left && p.X <= _parent.Bounds.Left + CURSOR_DIRECTION_LENTH / _parent.Owner.ZoomAmount)
+            else if (_parent.Hit(p) && p.X >= _parent.Bounds.Left && p.X <= _parent.Bounds.Left + CURSOR_DIRECTION_LENGTH / _parent.Owner.ZoomAmount)
             {
                 _currenthandle = SizeDirection.West;
                 // The anchor is the opposite edge, and Resize keeps it fixed.
                 _currentpoint = new Point(_parent.Bounds.Right, _parent.Bounds.Bottom);
                 return true;
             }
-            else if (_parent.Hit(p) && p.X >= _parent.Bounds.Right - CURSOR_DIRECTION_LENTH / _parent.Owner.ZoomAmount)
+            else if (_parent.Hit(p) && p.X >= _parent.Bounds.Right - CURSOR_DIRECTION_LENGTH / _parent.Owner.ZoomAmount)
             {
                 _currenthandle = SizeDirection.East;
                 _currentpoint = new Point(_parent.Bounds.Left, _parent.Bounds.Bottom);
@@ -165,8 +165,8 @@ namespace Xlights.Controls
             }
 
             // The resize cursor is also shown over the edges of unselected blocks.
-            if (_parent.Hit(p) && (p.X >= _parent.Bounds.Left && p.X <= _parent.Bounds.Left + CURSOR_DIRECTION_LENTH / _parent.Owner.ZoomAmount
-                || (p.X >= _parent.Bounds.Right - CURSOR_DIRECTION_LENTH / _parent.Owner.ZoomAmount)))
+            if (_parent.Hit(p) && (p.X >= _parent.Bounds.Left && p.X <= _parent.Bounds.Left + CURSOR_DIRECTION_LENGTH / _parent.Owner.ZoomAmount
+                || (p.X >= _parent.Bounds.Right - CURSOR_DIRECTION_LENGTH / _parent.Owner.ZoomAmount)))
             {
                 return Cursors.SizeWE;
             }

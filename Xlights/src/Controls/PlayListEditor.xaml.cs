@@ -184,7 +184,7 @@ namespace Xlights.Controls
                 using (Stream file = File.OpenRead(dlg.FileName))
                 {
                     BinaryFormatter formatter = new BinaryFormatter { Binder = new Utilities.ShowFileBinder() };
-                    SimulationFile simulationFile = formatter.Deserialize(file) as SimulationFile;
+                    formatter.Deserialize(file);
                 }
             }
             catch (Exception ex)

@@ -35,14 +35,14 @@ namespace Xlights.Controls
             set
             {
                 // The old tree is kept so its entities can be reinserted into the new, empty root.
-                QTreeNode newRoot = _root;
+                QTreeNode oldRoot = _root;
 
                 _root = new QTreeNode(null, value);
 
                 // This list stops an entity that sits in several old leaves from being inserted
                 // more than once.
                 List<Entity> entities = new List<Entity>();
-                RebuildTree(newRoot, ref entities);
+                RebuildTree(oldRoot, ref entities);
             }
         }
 
@@ -114,12 +114,12 @@ namespace Xlights.Controls
         }
 
         /// <summary>
-        /// The tree is searched with DeleteObject2, which visits every leaf without testing bounds.
+        /// The tree is searched with DeleteFromAllLeaves, which visits every leaf without testing bounds.
         /// This finds the entity even if its bounds changed after it was inserted.
         /// </summary>
         public void DeleteObject(Entity shape)
         {
-            DeleteObject2(_root, shape);
+            DeleteFromAllLeaves(_root, shape);
         }
 
         private void DeleteObject(QTreeNode root, Entity value)
@@ -176,7 +176,7 @@ namespace Xlights.Controls
             }
         }
 
-        private bool DeleteObject2(QTreeNode root, Entity value)
+        private bool DeleteFromAllLeaves(QTreeNode root, Entity value)
         {
             if (root == null)
                 return false;
@@ -213,10 +213,10 @@ namespace Xlights.Controls
                 }
                 else
                 {
-                    DeleteObject2(root.NorthEast, value);
-                    DeleteObject2(root.NorthWest, value);
-                    DeleteObject2(root.SouthEast, value);
-                    DeleteObject2(root.SouthWest, value);
+                    DeleteFromAllLeaves(root.NorthEast, value);
+                    DeleteFromAllLeaves(root.NorthWest, value);
+                    DeleteFromAllLeaves(root.SouthEast, value);
+                    DeleteFromAllLeaves(root.SouthWest, value);
                 }
                 return false;
             }
